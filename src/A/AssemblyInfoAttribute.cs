@@ -1,0 +1,14 @@
+using System;
+
+namespace A
+{
+    /// <summary>
+    /// Assembly information class.
+    /// </summary>
+    internal class AssemblyInfoAttribute : Attribute
+    {
+        public AssemblyInfoAttribute(string str)
+        {
+        }
+    }
+}
