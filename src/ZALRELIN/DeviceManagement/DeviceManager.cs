@@ -5,7 +5,6 @@ using System.Runtime.InteropServices;
 using ZALRELIN.Common;
 using ZALRELIN.Device;
 using ZALRELIN.Device.IOS;
-using ZALRELIN.Device.WiFi;
 using ZALRELIN.Device.Android;
 using System.Threading;
 using System.Diagnostics;
@@ -115,6 +114,7 @@ namespace ZALRELIN.DeviceManagement
                             DeviceHelper.SetupEnumClose((IntPtr)deviceInfoSet);
                         }
                     }
+                    loaded = true;
 
                 }
                 finally
@@ -720,15 +720,16 @@ namespace ZALRELIN.DeviceManagement
                 }
                 if (device == null)
                 {
-                    // With no platform bits (None), this check always passes, and
-                    // CreateWiFiDeviceWorker returns null for anything that is not Android, so a
-                    // null entry would be added to the list.
-                    if ((platform & PlatformFilter) == platform)
+                    // CreateWiFiDeviceWorker returns null for a platform with no Wi-Fi device.
+                    if (IsSupportPlatform(platform))
                     {
                         device = CreateWiFiDeviceWorker(ipAddress, manufacturer, model, IMEI, platform);
-                        int index = deviceList.Add(device);
+                        if (device != null)
+                        {
+                            int index = deviceList.Add(device);
 
-                        OnDeviceInserted(device);
+                            OnDeviceInserted(device);
+                        }
                     }
                 }
             }

@@ -6,6 +6,7 @@ namespace ZALRELIN.DeviceManagement
     public enum DriverLocation
     {
         Local,
-        Remote
+        Remote,
+        WebUrl = Remote,
     }
 }

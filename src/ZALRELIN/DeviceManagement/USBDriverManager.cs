@@ -520,6 +520,8 @@ namespace ZALRELIN.DeviceManagement
 
         public static void CreateDeviceHistoryDataBase()
         {
+            // Checked before the helper opens, and so creates, the file.
+            bool historyExists = File.Exists(ZalrelinConfig.AppConfig.Drivers.DeviceHistoryPath);
             using (SqliteHelper helper = new SqliteHelper(
                 ZalrelinConfig.AppConfig.Drivers.DeviceHistoryPath, 
                 ZalrelinConfig.AppConfig.Drivers.PassWord))
@@ -527,7 +529,7 @@ namespace ZALRELIN.DeviceManagement
                 try
                 {
                     string tableName = "t_devicemodel";
-                    if(!File.Exists(ZalrelinConfig.AppConfig.Drivers.DeviceHistoryPath))
+                    if(!historyExists)
                     {
                         // CREATE new DB
                         string strCreateTable = "create table t_devicemodel (deviceid varchar(256) not null, "

@@ -1,0 +1,73 @@
+using System;
+using System.Data;
+using System.IO;
+using Mono.Data.Sqlite;
+
+namespace ZALRELIN.Common.Data
+{
+    /// <summary>
+    /// One open connection to a SQLite database file; disposing closes it.
+    /// </summary>
+    public class SqliteHelper : IDisposable
+    {
+        private SqliteConnection connection;
+
+        public SqliteHelper(string path, string password)
+            : this(path, password, false)
+        {
+        }
+
+        public SqliteHelper(string path, string password, bool readOnly)
+        {
+            if (!readOnly)
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder();
+            builder.DataSource = path;
+            builder.ReadOnly = readOnly;
+            if (!string.IsNullOrEmpty(password))
+                builder.Password = password;
+            connection = new SqliteConnection(builder.ConnectionString);
+            connection.Open();
+        }
+
+        private SqliteCommand CreateCommand(string commandText, SqliteParameter[] parameters)
+        {
+            SqliteCommand command = connection.CreateCommand();
+            command.CommandText = commandText;
+            command.Parameters.AddRange(parameters);
+            return command;
+        }
+
+        public DataTable ExecuteDataTable(string commandText, params SqliteParameter[] parameters)
+        {
+            using (SqliteCommand command = CreateCommand(commandText, parameters))
+            using (SqliteDataAdapter adapter = new SqliteDataAdapter(command))
+            {
+                DataTable table = new DataTable();
+                adapter.Fill(table);
+                return table;
+            }
+        }
+
+        public int ExecuteNonQuery(string commandText, params SqliteParameter[] parameters)
+        {
+            using (SqliteCommand command = CreateCommand(commandText, parameters))
+                return command.ExecuteNonQuery();
+        }
+
+        public object ExecuteScalar(string commandText, params SqliteParameter[] parameters)
+        {
+            using (SqliteCommand command = CreateCommand(commandText, parameters))
+                return command.ExecuteScalar();
+        }
+
+        public void Dispose()
+        {
+            if (connection != null)
+            {
+                connection.Dispose();
+                connection = null;
+            }
+        }
+    }
+}
