@@ -19,7 +19,7 @@ namespace ZALRELIN.DeviceManagement.Tests
     /// A folder of its own for each test: settings pointing at it and at the stand-ins, a driver
     /// database made from the shipped schema, a device tree file, and the device manager's events.
     /// </summary>
-    public class TestEnvironment : IDisposable
+    public abstract class TestEnvironment : IDisposable
     {
         public static readonly string RepoRoot = FindRepoRoot();
         private static int settingsCount;
@@ -31,7 +31,7 @@ namespace ZALRELIN.DeviceManagement.Tests
         private readonly List<string> treeIds = new List<string>();
         private Process server;
 
-        public TestEnvironment()
+        protected TestEnvironment()
         {
             Directory.CreateDirectory(Folder);
             string url = "http://127.0.0.1:" + Port;
@@ -139,11 +139,18 @@ namespace ZALRELIN.DeviceManagement.Tests
                     DeviceManager.ScanDevices(true);
             }
             WaitForEvents(expectedEvents);
+            WaitForScans();
+            lock (Events)
+                return Events.ToList();
+        }
+
+        /// <summary>Lets queued scans start, then waits until none holds the device list.</summary>
+        public static void WaitForScans()
+        {
+            Thread.Sleep(300);
             while (!Monitor.TryEnter(DeviceManager.Devices.SyncRoot))
                 Thread.Sleep(20);
             Monitor.Exit(DeviceManager.Devices.SyncRoot);
-            lock (Events)
-                return Events.ToList();
         }
 
         public void WaitForEvents(int count)
@@ -203,8 +210,11 @@ namespace ZALRELIN.DeviceManagement.Tests
             DeviceManager.DeviceRemoved -= OnRemoved;
             DeviceManager.UnsupportDeviceInserted -= OnUnsupported;
             File.WriteAllText(TreePath, string.Empty);
+            bool rescans = DeviceManager.PlatformFilter != MobilePlatformID.All || DeviceManager.ShowUnknownDevice;
             DeviceManager.PlatformFilter = MobilePlatformID.All;
             DeviceManager.ShowUnknownDevice = false;
+            if (rescans)
+                WaitForScans();
             DeviceManager.CloseAllDevice(false);
             foreach (string id in treeIds)
                 DeviceManager.RemoveUSBDevice(id);
