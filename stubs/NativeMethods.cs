@@ -84,8 +84,10 @@ namespace ZALRELIN.Device
 
         private static void WriteTree(List<Node> nodes)
         {
-            File.WriteAllLines(TreePath, nodes.Select(n =>
+            // Written aside and moved over the tree, so that a reader never sees half a file.
+            File.WriteAllLines(TreePath + ".new", nodes.Select(n =>
                 string.Join("\t", new[] { n.Id }.Concat(n.Fields.Select(f => f.Key + "=" + f.Value)))));
+            File.Replace(TreePath + ".new", TreePath, null);
         }
 
         private static Node Find(List<Node> nodes, string instanceId)

@@ -106,7 +106,12 @@ namespace ZALRELIN.DeviceManagement.Tests
             File.WriteAllLines(TreePath, lines.Select(l => l.Replace('|', '\t')));
         }
 
-        public string TreeText { get { return File.ReadAllText(TreePath); } }
+        /// <summary>Replaces text in the tree file at once, so the adb stand-in never reads half a file.</summary>
+        public void RewriteTree(string oldText, string newText)
+        {
+            File.WriteAllText(TreePath + ".new", File.ReadAllText(TreePath).Replace(oldText, newText));
+            File.Replace(TreePath + ".new", TreePath, null);
+        }
 
         /// <summary>An Android phone (Google vendor id) with its ADB interface.</summary>
         public static string[] AndroidPhone(string pid, string serial, string imei, string adbState = "device")
