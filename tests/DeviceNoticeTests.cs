@@ -67,7 +67,7 @@ namespace ZALRELIN.DeviceManagement.Tests
             WaitForEvents(2);
             Assert.Equal("removed " + PhoneId, Events[1]);
             Assert.Empty(DeviceManager.Devices);
-            Assert.Contains("status=ejected", File.ReadAllLines(TreePath)[0]);
+            WaitUntil(() => File.ReadAllLines(TreePath)[0].Contains("status=ejected"));
             Assert.False(DeviceManager.IsLocking);
         }
 

@@ -73,6 +73,7 @@ namespace ZALRELIN.DeviceManagement.Tests
                 Events.Clear();
             DeviceManager.PlatformFilter = MobilePlatformID.Android;
             WaitForEvents(1);
+            WaitForScans();
             Assert.Equal(new[] { Device(PhoneId) }, DeviceManager.SupportedDevices);
             Assert.Equal(1, DeviceManager.SupportedDeviceCount);
 

@@ -31,6 +31,11 @@ namespace ZALRELIN.DeviceManagement.Tests
         private readonly List<string> treeIds = new List<string>();
         private Process server;
 
+        static TestEnvironment()
+        {
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         protected TestEnvironment()
         {
             Directory.CreateDirectory(Folder);
@@ -132,17 +137,11 @@ namespace ZALRELIN.DeviceManagement.Tests
         /// <summary>Scans, and waits for the given number of events and then for the scan to end.</summary>
         public List<string> Scan(int expectedEvents)
         {
+            // A scan that finds the list busy is skipped, so this one starts when no other runs.
+            WaitForScans();
             lock (Events)
                 Events.Clear();
-            // A scan that finds the list busy is skipped, so one that brought nothing is asked again.
             DeviceManager.ScanDevices(true);
-            Stopwatch watch = Stopwatch.StartNew();
-            while (expectedEvents > 0 && Events.Count == 0 && watch.ElapsedMilliseconds < 15000)
-            {
-                Thread.Sleep(1000);
-                if (Events.Count == 0)
-                    DeviceManager.ScanDevices(true);
-            }
             WaitForEvents(expectedEvents);
             WaitForScans();
             lock (Events)
@@ -152,7 +151,11 @@ namespace ZALRELIN.DeviceManagement.Tests
         /// <summary>Lets queued scans start, then waits until none holds the device list.</summary>
         public static void WaitForScans()
         {
-            Thread.Sleep(300);
+            // The pool takes work in the order it was queued, so once this runs, earlier scans have started.
+            ManualResetEvent reached = new ManualResetEvent(false);
+            ThreadPool.QueueUserWorkItem(state => reached.Set());
+            reached.WaitOne();
+            Thread.Sleep(100);
             while (!Monitor.TryEnter(DeviceManager.Devices.SyncRoot))
                 Thread.Sleep(20);
             Monitor.Exit(DeviceManager.Devices.SyncRoot);
@@ -215,11 +218,10 @@ namespace ZALRELIN.DeviceManagement.Tests
             DeviceManager.DeviceRemoved -= OnRemoved;
             DeviceManager.UnsupportDeviceInserted -= OnUnsupported;
             File.WriteAllText(TreePath, string.Empty);
-            bool rescans = DeviceManager.PlatformFilter != MobilePlatformID.All || DeviceManager.ShowUnknownDevice;
             DeviceManager.PlatformFilter = MobilePlatformID.All;
             DeviceManager.ShowUnknownDevice = false;
-            if (rescans)
-                WaitForScans();
+            // CloseAllDevice closes nothing while a scan holds the list.
+            WaitForScans();
             DeviceManager.CloseAllDevice(false);
             foreach (string id in treeIds)
                 DeviceManager.RemoveUSBDevice(id);

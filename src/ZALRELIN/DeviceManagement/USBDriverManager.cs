@@ -469,7 +469,9 @@ namespace ZALRELIN.DeviceManagement
                     if (!bCreateNewDB)
                     {
                         bCreateNewDB = true;
-                        File.Delete(ZalrelinConfig.AppConfig.Drivers.DriverDbPath);
+                        // Under the lock, so that no update check opens, and so creates, it in between.
+                        lock (driverDbSyncObject)
+                            File.Delete(ZalrelinConfig.AppConfig.Drivers.DriverDbPath);
                         continue;
                     }
                 }
@@ -520,8 +522,6 @@ namespace ZALRELIN.DeviceManagement
 
         public static void CreateDeviceHistoryDataBase()
         {
-            // Checked before the helper opens, and so creates, the file.
-            bool historyExists = File.Exists(ZalrelinConfig.AppConfig.Drivers.DeviceHistoryPath);
             using (SqliteHelper helper = new SqliteHelper(
                 ZalrelinConfig.AppConfig.Drivers.DeviceHistoryPath, 
                 ZalrelinConfig.AppConfig.Drivers.PassWord))
@@ -529,7 +529,7 @@ namespace ZALRELIN.DeviceManagement
                 try
                 {
                     string tableName = "t_devicemodel";
-                    if(!historyExists)
+                    if(!File.Exists(ZalrelinConfig.AppConfig.Drivers.DeviceHistoryPath))
                     {
                         // CREATE new DB
                         string strCreateTable = "create table t_devicemodel (deviceid varchar(256) not null, "

@@ -6,7 +6,8 @@ using Mono.Data.Sqlite;
 namespace ZALRELIN.Common.Data
 {
     /// <summary>
-    /// One open connection to a SQLite database file; disposing closes it.
+    /// One connection to a SQLite database file, opened by the first command (so the file is made
+    /// then, and a broken file fails then); disposing closes it.
     /// </summary>
     public class SqliteHelper : IDisposable
     {
@@ -27,11 +28,12 @@ namespace ZALRELIN.Common.Data
             if (!string.IsNullOrEmpty(password))
                 builder.Password = password;
             connection = new SqliteConnection(builder.ConnectionString);
-            connection.Open();
         }
 
         private SqliteCommand CreateCommand(string commandText, SqliteParameter[] parameters)
         {
+            if (connection.State != ConnectionState.Open)
+                connection.Open();
             SqliteCommand command = connection.CreateCommand();
             command.CommandText = commandText;
             command.Parameters.AddRange(parameters);
