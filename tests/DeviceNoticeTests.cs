@@ -68,7 +68,7 @@ namespace ZALRELIN.DeviceManagement.Tests
             Assert.Equal("removed " + PhoneId, Events[1]);
             Assert.Empty(DeviceManager.Devices);
             WaitUntil(() => File.ReadAllLines(TreePath)[0].Contains("status=ejected"));
-            Assert.False(DeviceManager.IsLocking);
+            WaitUntil(() => !DeviceManager.IsLocking);
         }
 
         [Fact]

@@ -216,7 +216,7 @@ namespace ZALRELIN.Device
             return ids.Select(id => id.Substring(0, id.LastIndexOf('\\'))).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         }
 
-        /// <summary>Keeps Windows Update out of the driver search while a driver is installed.</summary>
+        /// <summary>Keeps Windows Update out of the driver search; this system's search has no such part.</summary>
         public static void SkipWUDriverUpdate()
         {
         }
