@@ -7,7 +7,8 @@ dotnet build examples/Example.csproj -nologo -v q
 dotnet build tests/ZALRELIN.DeviceManagement.Tests.csproj -nologo -v q
 export MONO_IOMAP=all
 set +e
-mono "$HOME/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
+packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
+mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
     tests/bin/Debug/net48/ZALRELIN.DeviceManagement.Tests.dll -noshadow "$@" | tee tests/bin/results.txt
 status=$?
 set -e

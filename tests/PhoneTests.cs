@@ -76,6 +76,19 @@ namespace ZALRELIN.DeviceManagement.Tests
         }
 
         [Fact]
+        public void KillAllAdbsStopsTheAdbServer()
+        {
+            string adb = Path.Combine(Folder, "adb");
+            File.WriteAllText(adb, "#!/bin/sh\nprintf '%s\\n' \"$*\" >> \"$0.args\"\n");
+            System.Diagnostics.Process.Start("chmod", "+x \"" + adb + "\"").WaitForExit();
+            Configure("AdbPath", adb);
+
+            DeviceManager.KillAllAdbs();
+
+            Assert.Equal(new[] { "kill-server" }, File.ReadAllLines(adb + ".args"));
+        }
+
+        [Fact]
         public void ConnectingTheUsbPhoneDisconnectsItsWiFiTwin()
         {
             IMobileDevice phone = ScanPhone();
