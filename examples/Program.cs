@@ -11,7 +11,6 @@ internal static class Program
     private static int Main(string[] args)
     {
         Environment.SetEnvironmentVariable("ZALRELIN_DEVICE_TREE", args[0]);
-        USBDriverManager.CreateDeviceHistoryDataBase();
 
         DeviceManager.UnsupportDeviceInserted += device =>
         {

@@ -20,8 +20,8 @@ namespace ZALRELIN.Device
 {
     internal static class NativeMethods
     {
-        public enum OEMSourceMediaType { None, Path, Url, Manual }
-        public enum OemCopyStyle { Normal, Silent }
+        public enum OEMSourceMediaType { Manual }
+        public enum OemCopyStyle { Silent }
         public enum InstallFlags { Default }
 
         // GUID_DEVINTERFACE_USB_DEVICE

@@ -6,7 +6,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Text;
 using ZALRELIN.Device;
 
 namespace StandIns
@@ -30,11 +29,7 @@ namespace StandIns
             if (rest.Length == 0 || !File.Exists(rest[0]))
                 return -2;
             if (preinstall)
-            {
-                int required;
-                return NativeMethods.SetupCopyOEMInf(rest[0], null, NativeMethods.OEMSourceMediaType.Manual,
-                    NativeMethods.OemCopyStyle.Silent, new StringBuilder(1024), 1024, out required, null) ? 0 : -4;
-            }
+                return DeviceHelper.PreInstallInfDriver(System.IntPtr.Zero, rest[0]) ? 0 : -4;
             bool reboot;
             if (!DeviceHelper.InstallInfDriver(System.IntPtr.Zero, rest[0], rest.Skip(1).ToArray(), out reboot))
                 return -3;

@@ -55,7 +55,6 @@ namespace ZALRELIN.Device
         None,
         Installing,
         Installed,
-        Failed,
     }
 
     /// <summary>
@@ -81,6 +80,5 @@ namespace ZALRELIN.Device
     {
         Success,
         NewDevice,
-        Failed,
     }
 }
