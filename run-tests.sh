@@ -9,8 +9,9 @@ export MONO_IOMAP=all
 set +e
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" \
-    tests/bin/Debug/net48/ZALRELIN.DeviceManagement.Tests.dll -noshadow "$@" | tee tests/bin/results.txt
+    tests/bin/Debug/net48/ZALRELIN.DeviceManagement.Tests.dll -noshadow "$@" > tests/bin/results.txt
 status=$?
+cat tests/bin/results.txt
 set -e
 # The plain closing line: "tests: N passed, N failed".
 awk -F"[:,]" '/Total:/ { print "tests: " ($2 - $4 - $6 - $8) " passed, " ($4 + $6) " failed" }' tests/bin/results.txt
