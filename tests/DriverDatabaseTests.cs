@@ -145,13 +145,15 @@ namespace ZALRELIN.DeviceManagement.Tests
                 "insert into t_devicesetupstep values (10, 1, 'one.inf', '', 0);" +
                 "insert into t_devicebaseinfo values ('22b8', 'Motorola', '', 1, '', '', 'http://127.0.0.1/motorola');");
 
-            Assert.Equal(11, USBDriverManager.GetDriverInfo(0x22B8, 0x1, DeviceConnectPrepareStatus.None).DriverId);
+            USBDriverInfo local = USBDriverManager.GetDriverInfo(0x22B8, 0x1, DeviceConnectPrepareStatus.None);
+            Assert.Equal(11, local.DriverId);
+            Assert.Equal("m", local.DriverPath);
             USBDriverInfo adb = USBDriverManager.GetDriverInfo(0x22B8, 0x1, DeviceConnectPrepareStatus.MtpInterface);
             Assert.Equal(10, adb.DriverId);
             Assert.Equal(new[] { "one.inf", "two.inf" }, adb.SetupSteps.Select(s => s.DriverFileName));
             Assert.Equal(new[] { false, true }, adb.SetupSteps.Select(s => s.IsLastStep));
             Assert.True(adb.SetupSteps[1].NeedReboot);
-            Assert.Equal("drivers/m", adb.DriverPath);
+            Assert.Null(adb.DriverPath);
 
             Assert.Equal(12, USBDriverManager.GetDriverInfo(0x0BB4, 0x0C02, DeviceConnectPrepareStatus.None).DriverId);
             Assert.Equal(13, USBDriverManager.GetDriverInfo(0x0BB4, 0x0C03, DeviceConnectPrepareStatus.None).DriverId);

@@ -24,7 +24,7 @@ namespace ZALRELIN.DeviceManagement.Tests
 
         private DriverInstaller Installer(int vid, MobilePlatformID platform, params DriverSetupStep[] steps)
         {
-            var info = new USBDriverInfo(1, vid, 0x4EE1, Path.Combine(package, steps[0].DriverFileName), DriverLocation.WebUrl, 0, 0, steps);
+            var info = new USBDriverInfo(1, vid, 0x4EE1, Path.Combine(package, steps[0].DriverFileName), DriverLocation.Local, 0, 0, steps);
             return new DriverInstaller(info, steps[0], IntPtr.Zero, platform);
         }
 

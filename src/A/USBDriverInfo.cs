@@ -45,10 +45,9 @@ namespace ZALRELIN.DeviceManagement
             this.osbit = osbit;
             this.setupSteps = steps;
 
-            // Only web-sourced drivers get a directory derived here; for other locations
-            // DriverPath stays null until a caller sets it, and the installer combines it with
-            // each step's file name.
-            if (DriverLocation.WebUrl == location)
+            // Only local drivers get a directory derived here; for a web address DriverPath stays
+            // null until a caller sets it. The installer combines it with each step's file name.
+            if (DriverLocation.Local == location)
             {
                 // For example, a DriverUrl of "C:\drv\pkg\setup.inf" gives "C:\drv\pkg".
                 driverPath = Path.GetDirectoryName(driverUrl);

@@ -6,7 +6,6 @@ namespace ZALRELIN.DeviceManagement
     public enum DriverLocation
     {
         Local,
-        Remote,
-        WebUrl = Remote,
+        Remote
     }
 }
