@@ -51,6 +51,7 @@ namespace ZALRELIN.DeviceManagement.Tests
             Assert.Contains("status=started", File.ReadAllLines(TreePath)[1]);
             Assert.Contains("driver=adb.inf", File.ReadAllLines(TreePath)[1]);
             Assert.False(installer.NeedReboot);
+            Assert.False(Installer(0x18D1, MobilePlatformID.Android, Step("missing.inf")).Install(PhoneId));
         }
 
         [Fact]

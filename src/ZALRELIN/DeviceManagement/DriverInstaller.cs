@@ -17,6 +17,7 @@ namespace ZALRELIN.DeviceManagement
     /// </summary> 
     public class DriverInstaller
     {
+        private const int ERROR_SUCCESS_REBOOT_REQUIRED = 3010;   // msiexec: installed, reboot needed
         private USBDriverInfo driverInfo;     //驱动信息
         private DriverSetupStep step;         //驱动安装步骤信息
         private bool needReboot;              //是否需要重启
@@ -76,8 +77,10 @@ namespace ZALRELIN.DeviceManagement
             };
 
             // Elevation is requested only for a limited account on Vista or later; an empty verb
-            // starts the file normally.
+            // starts the file normally. A verb takes effect only through the shell.
             String verb = (OSUtils.IsVistaOrUp && !OSUtils.IsAdminUser) ? "RunAs" : String.Empty;
+            psi.Verb = verb;
+            psi.UseShellExecute = verb.Length > 0;
             if (devicePlatform == MobilePlatformID.ID_PLATFORM_ANDROID)
             {
                 psi.CreateNoWindow = true;
@@ -86,19 +89,20 @@ namespace ZALRELIN.DeviceManagement
                 // driver directory, {2} the owner window handle. Braces in other argument text
                 // would make String.Format throw.
                 psi.Arguments = String.Format(StepInfo.DriverArgs, deviceid, driverInfo.DriverPath, wndOwner.ToString());
-                // The verb is only applied on the Android path. Verbs take effect only with
-                // UseShellExecute true, which is false here.
-                psi.Verb = verb;
             }
-            Process p = Process.Start(psi);
-            // Blocks the calling thread until the package exits.
-            p.WaitForExit();
+            int exitCode;
+            using (Process p = Process.Start(psi))
+            {
+                // Blocks the calling thread until the package exits.
+                p.WaitForExit();
+                exitCode = p.ExitCode;
+            }
 
             // Exit code 0 succeeds. Exit code 1 also succeeds, except for VID 8888. Any other
             // positive or negative code fails.
-            if (p.ExitCode > 0)
+            if (exitCode > 0)
             {
-                if (p.ExitCode == 1)
+                if (exitCode == 1)
                 {
                     if (DriverInfo.VID == 8888)
                         return false;
@@ -106,7 +110,7 @@ namespace ZALRELIN.DeviceManagement
                 }
                 return false;
             }
-            else if (p.ExitCode == 0)
+            else if (exitCode == 0)
             {
                 return true;
             }
@@ -160,6 +164,7 @@ namespace ZALRELIN.DeviceManagement
         private bool InstallInfDriver(string deviceid)
         {
             string[] CorrespondingPnPDeviceIDs = new string[0];
+            bool ret = false;
 
             //安装驱动步骤数为1或是usb bus设备需要取组合设备。
             if (step.IsBusDriver || (driverInfo.SetupSteps.Length == 1))
@@ -185,7 +190,6 @@ namespace ZALRELIN.DeviceManagement
                 string szINFName = Path.Combine(driverInfo.DriverPath, StepInfo.DriverFileName);
                 bool res = false;
 
-                bool ret = false;               
                 //Os is Vista or high and not admin user or os is x64 darling on x86 
                 if ((OSUtils.IsVistaOrUp && !OSUtils.IsAdminUser) || OSUtils.OSBits == OSBits.Unknown)
                 {
@@ -237,8 +241,8 @@ namespace ZALRELIN.DeviceManagement
                     }
                 }
             }
-            // The outcome in ret only controls the wait; callers always get true.
-            return true;
+            // False when no device was found or no driver update took.
+            return ret;
         }
     
         private bool InstallInfDriverAuto(String szINFName, string[] correspondingPnPDeviceIDs)
@@ -281,9 +285,12 @@ namespace ZALRELIN.DeviceManagement
                 arg += " /preinstall ";
             }
             pStart.Arguments = arg + wndOwner.ToString() + " \"" + szINFName + "\" " + strPnpDeviceIDs;
-            Process p = Process.Start(pStart);
-            p.WaitForExit();
-            int iRet = p.ExitCode;
+            int iRet;
+            using (Process p = Process.Start(pStart))
+            {
+                p.WaitForExit();
+                iRet = p.ExitCode;
+            }
             //0 installed
             //1 need reboot
             //-1 cancelled
@@ -354,24 +361,32 @@ namespace ZALRELIN.DeviceManagement
                 };
             }
 
-            Process pro = Process.Start(pStart);
-            pro.WaitForExit();
+            int exitCode;
+            using (Process pro = Process.Start(pStart))
+            {
+                pro.WaitForExit();
+                exitCode = pro.ExitCode;
+            }
 
-            // Only exit code 0 counts as success; a reboot-required code from the package counts
-            // as failure here.
-            bool ret = (pro.ExitCode == 0);
+            // Exit code 0 succeeds, and so does the package's reboot-required code, which also
+            // sets NeedReboot.
+            bool ret = (exitCode == 0 || exitCode == ERROR_SUCCESS_REBOOT_REQUIRED);
+            if (exitCode == ERROR_SUCCESS_REBOOT_REQUIRED)
+                NeedReboot = true;
             // Rescanning waits until the last step, so devices are enumerated once every package
             // is installed.
             if (step.IsLastStep)
             {
                 DeviceHelper.RescanDrivers(deviceid);
                 // Before Vista, each child device gets its driver installed explicitly after a
-                // successful MSI. needReboot keeps only the value from the last child.
+                // successful MSI. A reboot that any child asks for sets NeedReboot.
                 if (ret && !OSUtils.IsVistaOrUp)
                 {
                    foreach (string id in  DeviceHelper.GetChildrenIds(deviceid, true, false))
                     {
-                        DeviceHelper.InstallDeviceNodeDriver(wndOwner, id, out needReboot);
+                        bool reboot;
+                        DeviceHelper.InstallDeviceNodeDriver(wndOwner, id, out reboot);
+                        NeedReboot |= reboot;
                     }
                 }
             }
@@ -410,7 +425,7 @@ namespace ZALRELIN.DeviceManagement
         public bool NeedReboot
         {
             get { return needReboot; }
-            // The INF path sets this; the out-parameter paths write the field directly.
+            // The INF and MSI paths set this; the out-parameter paths write the field directly.
             protected set { needReboot = value; }
         }
     }
