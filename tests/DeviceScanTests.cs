@@ -60,6 +60,7 @@ namespace ZALRELIN.DeviceManagement.Tests
 
             Assert.Equal(new[] { "unsupported USB\\VID_1234&PID_5678\\GADGET1" }, Scan(1));
             Assert.Empty(DeviceManager.Devices);
+            Assert.Null(DeviceManager.AddUSBDevice(string.Empty, string.Empty));
         }
 
         [Fact]

@@ -119,7 +119,8 @@ namespace ZALRELIN.DeviceManagement.Tests
             Assert.Equal(new[] { phone, second }, DeviceManager.Devices.ToArray());
             Assert.Null(DeviceManager.AddWiFiDevice("127.0.0.4", "RIM", "Bold", "222", MobilePlatformID.BlackBerry));
             Assert.Null(DeviceManager.AddWiFiDevice("127.0.0.4", "RIM", "Bold", "222", MobilePlatformID.None));
-            Assert.Equal(2, DeviceManager.Devices.Count);
+            Assert.Equal("Phone", DeviceManager.AddWiFiDevice("127.0.0.5", null, "Phone", "333", MobilePlatformID.Android).DeviceInfo.Model);
+            Assert.Equal(3, DeviceManager.Devices.Count);
         }
 
         [Fact]
@@ -129,7 +130,15 @@ namespace ZALRELIN.DeviceManagement.Tests
             IMobileDevice phone = ScanPhone(bus: "Nexus 5");
             IMobileDevice wifi = DeviceManager.AddWiFiDevice("127.0.0.2", "Google", "Phone", "111", MobilePlatformID.Android);
 
-            Assert.True(phone.Connect());
+            // The twin leaves the list under its lock only.
+            Task<bool> connect;
+            lock (DeviceManager.Devices.SyncRoot)
+            {
+                connect = Task.Run(() => phone.Connect());
+                connect.Wait(2000);
+                Assert.Equal(new[] { phone, wifi }, DeviceManager.Devices.ToArray());
+            }
+            Assert.True(connect.Result);
 
             Assert.Equal("icons/nexus5.png", phone.DeviceInfo.LargeIcon);
             Assert.Equal(new[] { phone }, DeviceManager.Devices.ToArray());

@@ -45,15 +45,15 @@ namespace ZALRELIN.DeviceManagement
             foreach (IMobileDevice device in this)
             {
                 IDeviceNodeInfo di = device.DeviceInfo.DeviceNode;
-                // Id equality is checked before the node match so an exact id hit never triggers
-                // ChangeId.
+                // Id equality is checked before the node match, and a node matches only while no
+                // entry has the exact id, so an exact id hit never triggers ChangeId.
                 if ((String.Compare(deviceId, device.DeviceInfo.Id, true) == 0)) {
                     return device;
                 }
 
                 if (null != di)
                 {
-                    if (di.IsSame(deviceId))
+                    if (di.IsSame(deviceId) && !Contains(deviceId))
                     {
                         // 根据pid、pid匹配时修改设备的ID值为新的值，如果直接根据pid查找而没有修改id的话，
                         // 当有多台设备连接时影响Find()中直接根据id值查找以及FindByIMEI中的去重判断.

@@ -34,6 +34,7 @@ namespace ZALRELIN.DeviceManagement
         private static WaitCallback scandeviceworker;
         private static WaitCallback ejectdeviceworker;
         private static TimerCallback onarrivalTimercallback;
+        private static readonly List<System.Threading.Timer> pendingTimers = new List<System.Threading.Timer>();
 
         public static void KillAllAdbs()
         {
@@ -113,6 +114,16 @@ namespace ZALRELIN.DeviceManagement
                             // processing, or it leaks on each scan.
                             DeviceHelper.SetupEnumClose((IntPtr)deviceInfoSet);
                         }
+
+                        // USB devices that the scan no longer finds are gone.
+                        if (removeOfflineDevice)
+                        {
+                            foreach (IMobileDevice device in deviceList.ToArray().Concat(unsupportDeviceList.ToArray()))
+                            {
+                                if (device.ConnectionMode != DeviceConnectionMode.WiFi && !instanceIdList.Contains(device.DeviceInfo.Id, StringComparer.OrdinalIgnoreCase))
+                                    RemoveUSBDevice(device.DeviceInfo.Id);
+                            }
+                        }
                     }
                     loaded = true;
 
@@ -126,12 +137,11 @@ namespace ZALRELIN.DeviceManagement
 
         /// <summary>
         /// BeginUpdate/EndUpdate nest as a counter. While it is above zero, the delayed rescan in
-        /// timer_Elapsed does nothing. The counter is not interlocked, so calls are expected to be
-        /// balanced and not to race.
+        /// timer_Elapsed does nothing. Calls are expected to be balanced.
         /// </summary>
         public static void BeginUpdate()
         {
-            lockcount++;
+            Interlocked.Increment(ref lockcount);
         }
 
         /// <summary>
@@ -140,8 +150,7 @@ namespace ZALRELIN.DeviceManagement
         /// </summary>
         public static void EndUpdate(bool rescan)
         {
-            lockcount--;
-            if (lockcount == 0)
+            if (Interlocked.Decrement(ref lockcount) == 0)
             {
                 if (rescan)
                     ScanDevices(true);
@@ -422,9 +431,10 @@ namespace ZALRELIN.DeviceManagement
 
             if (IsExcludeUSBDevice(devNode) == false)
             {
-                // info can be null here. The later CheckIs* calls receive that null, and the final
-                // branch passes it on to AddUnsupportDevice.
+                // info is null only for an empty device id, which names no device.
                 DeviceBaseInfo info = USBDriverManager.GetDeviceInfo(devNode);
+                if (info == null)
+                    return null;
                 if (info != null && info.OSPlatform != MobilePlatformID.None)
                 {
                     device = DeviceManager.AddUSBDevice(info);
@@ -455,8 +465,8 @@ namespace ZALRELIN.DeviceManagement
 
         /// <summary>
         /// If a device with the same ID already exists but was recorded with no platform, it is
-        /// dropped from the list (without a removal event) and rebuilt with the platform that is
-        /// now known.
+        /// dropped from the list and disposed (without a removal event) and rebuilt with the
+        /// platform that is now known.
         /// </summary>
         public static IMobileDevice AddUSBDevice(DeviceBaseInfo info)
         {
@@ -469,6 +479,8 @@ namespace ZALRELIN.DeviceManagement
                         string.Equals(device.DeviceInfo.Id, info.Id, StringComparison.CurrentCultureIgnoreCase) == false)
                     {
                         deviceList.Remove(device);
+                        device.DisConnected -= new EventHandler(mobiledevice_DisConnected);
+                        device.Dispose();
 
                         device = null;
                     }
@@ -746,7 +758,7 @@ namespace ZALRELIN.DeviceManagement
 
                 case MobilePlatformID.Android:
                     {
-                        if (model != null)
+                        if (model != null && manufacturer != null)
                         {
                             // Drops a repeated manufacturer prefix from the model before the
                             // lookup. For example, manufacturer "Acme" and model "Acme X1" give
@@ -820,8 +832,7 @@ namespace ZALRELIN.DeviceManagement
         }
 
         /// <summary>
-        /// Each notice is handled 300 ms later on a one-shot timer. No reference to the timer is
-        /// kept, so it relies on firing before it is garbage-collected.
+        /// Each notice is handled 300 ms later on a one-shot timer.
         /// </summary>
         public static void OnDeviceArrival(string deviceid, string devicePath, int vid, int pid, string sn,bool arrival)
         {
@@ -838,7 +849,7 @@ namespace ZALRELIN.DeviceManagement
             if (onarrivalTimercallback == null)
                 onarrivalTimercallback = OnDeviceArrival;
 
-            new System.Threading.Timer(onarrivalTimercallback, userstate, 300, Timeout.Infinite);
+            StartTimer(onarrivalTimercallback, userstate, 300);
         }
         private static void OnDeviceArrival1(string deviceid, string devicePath, int vid, int pid, string sn, bool arrival)
         {
@@ -847,8 +858,28 @@ namespace ZALRELIN.DeviceManagement
             int delaytime = 0;
             if (arrival)
                 delaytime += 1000;
-            new System.Threading.Timer(OnDeviceArrival, userstate,delaytime, Timeout.Infinite);
+            StartTimer(OnDeviceArrival, userstate, delaytime);
         }
+        /// <summary>
+        /// Runs callback once after dueTime ms. The timer is held in pendingTimers until it fires,
+        /// for a timer that nothing references can be collected before it does.
+        /// </summary>
+        private static void StartTimer(TimerCallback callback, object state, int dueTime)
+        {
+            lock (pendingTimers)
+            {
+                System.Threading.Timer timer = null;
+                timer = new System.Threading.Timer(userState =>
+                {
+                    lock (pendingTimers)
+                        pendingTimers.Remove(timer);
+                    timer.Dispose();
+                    callback(userState);
+                }, state, dueTime, Timeout.Infinite);
+                pendingTimers.Add(timer);
+            }
+        }
+
         /// <summary>
         /// Both arrival and removal run under the list lock, so they are serialized with scans and
         /// removals.
@@ -1054,7 +1085,7 @@ namespace ZALRELIN.DeviceManagement
                         }
                         if (e is System.IO.ErrorEventArgs)
                         {
-                            System.Threading.Timer reConnectTimer = new System.Threading.Timer(OnDeviceDisConnectedReConnect, device, 2 * 1000, Timeout.Infinite);
+                            StartTimer(OnDeviceDisConnectedReConnect, device, 2 * 1000);
                         }
                     }
                 }
@@ -1110,21 +1141,22 @@ namespace ZALRELIN.DeviceManagement
                 }
                 if (info != null)
                 {
-                    IMobileDevice[] fs = Devices.FindByIMEI(info.IMEI);
-                    if (fs != null)
+                    lock (deviceList.SyncRoot)
                     {
-                        foreach (IMobileDevice d in fs)
+                        IMobileDevice[] fs = Devices.FindByIMEI(info.IMEI);
+                        if (fs != null)
                         {
-                            if (d.ConnectionMode != DeviceConnectionMode.USB)
+                            foreach (IMobileDevice d in fs)
                             {
-                                if (info != d.DeviceInfo)
+                                if (d.ConnectionMode != DeviceConnectionMode.USB)
                                 {
-                                    d.DisConnect();
-                                    // Removes from deviceList without taking its lock, unlike the
-                                    // other removal paths.
-                                    deviceList.Remove(d);
+                                    if (info != d.DeviceInfo)
+                                    {
+                                        d.DisConnect();
+                                        deviceList.Remove(d);
 
-                                    OnDeviceRemoved(d);
+                                        OnDeviceRemoved(d);
+                                    }
                                 }
                             }
                         }

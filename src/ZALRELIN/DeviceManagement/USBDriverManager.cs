@@ -780,15 +780,15 @@ namespace ZALRELIN.DeviceManagement
             }
             else
             {
-                bool ret = ThreadPool.QueueUserWorkItem(SendUnknownDeviceInfoWorker, deviceInfo);
+                bool ret = ThreadPool.QueueUserWorkItem(SendUnknownDeviceInfoWorker, new object[] { deviceInfo, email, comment });
             }
             return false;
         }
 
         static void SendUnknownDeviceInfoWorker(object state)
         {
-            IDeviceInfo deviceInfo = (IDeviceInfo)state;
-            bool bres = SendUnknownDeviceInfoWorker(deviceInfo, string.Empty, string.Empty);
+            object[] args = (object[])state;
+            bool bres = SendUnknownDeviceInfoWorker((IDeviceInfo)args[0], (string)args[1], (string)args[2]);
         }
 
         static bool SendUnknownDeviceInfoWorker(IDeviceInfo deviceInfo, string email, string comment)
@@ -880,7 +880,7 @@ namespace ZALRELIN.DeviceManagement
                                 DataTable manufacturerTable = helper.ExecuteDataTable(manufacturerSearchCmdText, new SqliteParameter("@manufacturer", manufacturer));
                                 foreach (DataRow dr in manufacturerTable.Rows)
                                 {
-                                    if (Regex.IsMatch(model, @"\w*" + dr["model"].ToString() + @"\w*", RegexOptions.IgnoreCase))
+                                    if (Regex.IsMatch(model, @"\w*" + Regex.Escape(dr["model"].ToString()) + @"\w*", RegexOptions.IgnoreCase))
                                     {
                                         string iconPath = dr["largeicon"].ToString();
                                         dt = helper.ExecuteDataTable(iconSearchCmdText, new SqliteParameter("@largeicon", iconPath));

@@ -358,19 +358,20 @@ namespace ZALRELIN.DeviceManagement
         /// </summary>
         public bool Connect()
         {
-            // Reads the field twice, so a handler removed on another thread between check and call
-            // can leave a null call; OnBeginReboot uses a local copy.
-            if (this.BeginConnectedEvent != null)
+            EventHandler handler = this.BeginConnectedEvent;
+            if (handler != null)
             {
-                this.BeginConnectedEvent(this, EventArgs.Empty);
+                handler(this, EventArgs.Empty);
             }
-            if (this.ConnectedEvent != null)
+            handler = this.ConnectedEvent;
+            if (handler != null)
             {
-                this.ConnectedEvent(this, EventArgs.Empty);
+                handler(this, EventArgs.Empty);
             }
-            if (this.EndConnectedEvent != null)
+            handler = this.EndConnectedEvent;
+            if (handler != null)
             {
-                this.EndConnectedEvent(this, EventArgs.Empty);
+                handler(this, EventArgs.Empty);
             }
             return false;
         }
@@ -385,9 +386,10 @@ namespace ZALRELIN.DeviceManagement
         /// </summary>
         public bool DisConnect()
         {
-            if (this.DisConnectedEvent != null)
+            EventHandler handler = this.DisConnectedEvent;
+            if (handler != null)
             {
-                this.DisConnectedEvent(this, EventArgs.Empty);
+                handler(this, EventArgs.Empty);
             }
             return false;
         }
