@@ -365,76 +365,11 @@ namespace A
 
 namespace A
 {
-  internal sealed class ByteArrayFactory
-  {
-    internal static byte[] Create(int length)
-    {
-      return new byte[length];
-    }
-  }
-}
-
-
-
-namespace A
-{
-  internal sealed class StringInequality
-  {
-    internal static bool Evaluate(string left, string right)
-    {
-      return left != right;
-    }
-  }
-}
-
-
-
-namespace A
-{
-  internal sealed class ByteArrayLength
-  {
-    internal static nuint Get(byte[] array)
-    {
-      return (nuint) array.Length;
-    }
-  }
-}
-
-
-
-namespace A
-{
-  internal sealed class ObjectArrayFactory
-  {
-    internal static object[] Create(int length)
-    {
-      return new object[length];
-    }
-  }
-}
-
-
-
-namespace A
-{
   internal sealed class DateTimeDifference
   {
     internal static TimeSpan Compute(DateTime left, DateTime right)
     {
       return left - right;
-    }
-  }
-}
-
-
-
-namespace A
-{
-  internal sealed class GuidEquality
-  {
-    internal static bool Evaluate(Guid left, Guid right)
-    {
-      return left == right;
     }
   }
 }
@@ -651,39 +586,9 @@ namespace A
 
 namespace A
 {
-  internal sealed class MemoryStreamHolder
-  {
-    internal static MemoryStream Value;
-  }
-}
-
-
-
-namespace A
-{
   internal sealed class RydHolder
   {
     internal static RYD Value;
-  }
-}
-
-
-
-namespace A
-{
-  internal sealed class ByteArrayHolder
-  {
-    internal static byte[] Value;
-  }
-}
-
-
-
-namespace A
-{
-  internal sealed class TimerHolder
-  {
-    internal static System.Timers.Timer Value;
   }
 }
 
@@ -704,16 +609,6 @@ namespace A
   internal sealed class GfeHolder
   {
     internal static GFE Value;
-  }
-}
-
-
-
-namespace A
-{
-  internal sealed class ObjectHolder
-  {
-    internal static object Value;
   }
 }
 

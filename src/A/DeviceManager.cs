@@ -122,8 +122,13 @@ namespace A
             XDE.I();
             RYD[] array = devices.ToArray();
             PurgeRemovedDevices();
-            // Removed entries younger than five seconds are cleared here without the purge's
-            // Dispose and DeviceRemoved.
+            // Removed entries younger than five seconds are disposed and reported here, as the
+            // purge does for older ones.
+            foreach (RYD removed in removedDevices.ToArray())
+            {
+                ((IDisposable)removed).Dispose();
+                RaiseDeviceRemoved(removed);
+            }
             removedDevices.Clear();
             // The loop walks the snapshot in reverse, so the most recently added devices are
             // removed first.

@@ -479,7 +479,7 @@ namespace A
             switch (type)
             {
                 case UFE.Z:
-                    if (name != null)
+                    if (name != null && manufacturer != null)
                     {
                         // Strips a leading manufacturer from the name. Example: manufacturer
                         // "Acme", name "Acme X1" becomes "X1".
@@ -495,6 +495,8 @@ namespace A
                     }
                     ((GYD)connection).WD += connectionEventHandler;
                     device = CreateMobileDevice((RYD)connection);
+                    // Stored on the connection, as HandleArrival does, so OnConnectionEvent finds it.
+                    ((System.ComponentModel.Design.IServiceContainer)connection).AddService(Type.GetTypeFromHandle(DJE.I()), device);
                     break;
             }
             return device;

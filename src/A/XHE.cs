@@ -87,10 +87,9 @@ namespace A {
 			CBI device = NoDevice.Value;
 			switch (kind) {
 			case TUD.GI:
-				if (model != null) {
+				if (model != null && manufacturer != null) {
 					// Removes a repeated manufacturer prefix from the model. With manufacturer
-					// "Foo" and model "Foo X1", the result is "X1". A null manufacturer makes
-					// StartsWith throw.
+					// "Foo" and model "Foo X1", the result is "X1".
 					if (model.StartsWith(manufacturer)) {
 						model = model.Substring(manufacturer.Length).Trim();
 					}
@@ -101,6 +100,8 @@ namespace A {
 				}
 				connection.XD += connectionClosedHandler;
 				device = CreateGiDevice(connection);
+				// Stored on the connection, as OnConnectionAdded does, so the close handler finds it.
+				((IServiceContainer)connection).AddService(Type.GetTypeFromHandle(DeviceTypeHandle.Get()), device);
 				break;
 			case TUD.UGPU:
 				break;
@@ -438,14 +439,26 @@ namespace A {
 				return items[index];
 			}
 			set {
-				items[index] = value;
+				Object syncRoot = SyncRoot;
+				Monitor.Enter(syncRoot);
+				try {
+					items[index] = value;
+				} finally {
+					Monitor.Exit(syncRoot);
+				}
 			}
 		}
 		void ICollection<CBI>.Add(CBI device) {
 			Int32 index = BB(device);
 		}
 		public void Clear() {
-			items.Clear();
+			Object syncRoot = SyncRoot;
+			Monitor.Enter(syncRoot);
+			try {
+				items.Clear();
+			} finally {
+				Monitor.Exit(syncRoot);
+			}
 		}
 		public Boolean Contains(CBI item) {
 			return items.Contains(item);
