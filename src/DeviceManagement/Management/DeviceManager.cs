@@ -530,14 +530,16 @@ namespace DeviceManagement.Management {
             result = task.RunChild(connectTask, 1d);
             if (result) {
                 DeviceDescriptor descriptor = (DeviceDescriptor)TaskResults.Get(connectTask, -1);
-                // This lookup is done without taking the list lock, unlike OnScan.
-                DeviceBase existing = DeviceManager._devices.Find(descriptor);
-                if (null == existing) {
-                    DeviceBase created = descriptor.CreateDevice();
-                    DeviceManager.AddDevice(created);
-                    ((ITaskState)task).Result = created;
-                } else {
-                    ((ITaskState)task).Result = existing;
+                // The lookup and the add hold the list lock, as in OnScan.
+                lock (_devices.SyncRoot) {
+                    DeviceBase existing = DeviceManager._devices.Find(descriptor);
+                    if (null == existing) {
+                        DeviceBase created = descriptor.CreateDevice();
+                        DeviceManager.AddDevice(created);
+                        ((ITaskState)task).Result = created;
+                    } else {
+                        ((ITaskState)task).Result = existing;
+                    }
                 }
             }
             return result;
@@ -572,9 +574,13 @@ namespace DeviceManagement.Management {
             DeviceManager.StopVanishingTimer();
             ConnectionManager.Unload();
             DeviceBase[] devicesObject = DeviceManager._devices.ToArray();
-            // Only vanishing devices past the 5-second grace period are disposed here. The rest
-            // are cleared without Dispose or any event.
+            // Vanishing devices past the 5-second grace period are disposed by
+            // DestroyVanishingDevices; the rest are disposed here.
             DeviceManager.DestroyVanishingDevices();
+            foreach (DeviceBase vanishing in DeviceManager._vanishingDevices.ToArray()) {
+                ((IDisposable)vanishing).Dispose();
+                DeviceManager.RaiseDisposedEvent(vanishing);
+            }
             DeviceManager._vanishingDevices.Clear();
             for (int i = devicesObject.Length - 1; i >= 0; i--) {
                 DeviceBase device = devicesObject[i];
