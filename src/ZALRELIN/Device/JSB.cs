@@ -76,10 +76,9 @@ namespace ZALRELIN.Device
                             string instanceId = DeviceIdHelper.GetInstanceId(classGuid);
                             if (!string.IsNullOrEmpty(instanceId))
                             {
-                                // The stored InstanceId is compared with the whole classGuid
-                                // argument, not with the extracted instanceId. A mismatch skips to
-                                // the next entry rather than returning null.
-                                if (!string.Equals(mobileConnection.InstanceId, classGuid, System.StringComparison.OrdinalIgnoreCase))
+                                // The stored InstanceId is compared with the extracted instanceId.
+                                // A mismatch skips to the next entry rather than returning null.
+                                if (!string.Equals(mobileConnection.InstanceId, instanceId, System.StringComparison.OrdinalIgnoreCase))
                                 {
                                     continue;
                                 }
@@ -358,9 +357,7 @@ namespace ZALRELIN.Device
             {
                 return true;
             }
-            // Each child is cast to MobileConnection by the foreach; a child of any other type
-            // throws InvalidCastException.
-            foreach (MobileConnection connect in info.Children)
+            foreach (DeviceInfo connect in info.Children)
             {
                 if (DeviceNodeStatus.HeldForEject == connect.Status)
                 {

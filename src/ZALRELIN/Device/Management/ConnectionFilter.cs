@@ -127,9 +127,9 @@ namespace ZALRELIN.Device.Management
         }
         public static bool IsSupportPlatform(USBDeviceBaseInfo info)
         {
-            // A device passes only if its platform is enabled, its node is not rejected, and it
-            // reports a serial number.
-            return (IsSupportPlatform(info.OSPlatform) && !IsBadUSBDeviceInfo(info.DeviceNode) && !string.IsNullOrEmpty(info.DeviceNode.SerialNumber));
+            // A device passes only if its platform is enabled, it has a node, its node is not
+            // rejected, and it reports a serial number.
+            return (IsSupportPlatform(info.OSPlatform) && info.DeviceNode != null && !IsBadUSBDeviceInfo(info.DeviceNode) && !string.IsNullOrEmpty(info.DeviceNode.SerialNumber));
         }
         public static bool IsSupportPlatform(OSPlatform platform)
         {

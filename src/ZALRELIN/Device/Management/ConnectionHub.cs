@@ -493,7 +493,7 @@ namespace ZALRELIN.Device.Management
 							if(_connection.DeviceInfo.OSPlatform == OSPlatform.Windows)
 							{
 								IUSBDeviceBaseInfo _info = _connection.DeviceInfo as IUSBDeviceBaseInfo;	
-								if(ConnectionFilter.CheckTreeNodeAvailable(_info.DeviceNode))
+								if(!ConnectionFilter.CheckTreeNodeAvailable(_info.DeviceNode))
 								{
 									_HandleConnectionRemoved(_connection);
 								}
@@ -1067,17 +1067,20 @@ namespace ZALRELIN.Device.Management
                                                                      if (_result)
                                                                      {
                                                                          IWirelessConnectionInfo _info = (IWirelessConnectionInfo)IAsyncTaskHelper.WaitResultValue(_task1, -1);
-                                                                         IDeviceConnection _findConnection = _connections.Find(_info);
-                                                                         if (_findConnection == null)
+                                                                         lock (_connections.SyncRoot)
                                                                          {
-                                                                             IDeviceConnection _connection = _info.CreateConnection();
-                                                                             _HandleConnectionInserted(_connection);
-                                                                             task.Result = _connection;
+                                                                             IDeviceConnection _findConnection = _connections.Find(_info);
+                                                                             if (_findConnection == null)
+                                                                             {
+                                                                                 IDeviceConnection _connection = _info.CreateConnection();
+                                                                                 _HandleConnectionInserted(_connection);
+                                                                                 task.Result = _connection;
+                                                                             }
+                                                                             else
+                                                                             {
+                                                                                 task.Result = _findConnection;
+                                                                             }
                                                                          }
-                                                                         else
-                                                                         {
-                                                                             task.Result = _findConnection;
-                                                                         }                                                                  
                                                                      }
                                                                      return _result;
                                                                  }, osplatform, address, argument2, completed, userState);

@@ -136,8 +136,7 @@ namespace ZALRELIN.Device.Management
             get { return (0 == m_list.Count) ? 0 : m_list.Count; }
         }
         /// <summary>
-        /// Reports true although the indexer, explicit Add, Contains(item), typed CopyTo and
-        /// RemoveAt run without the lock.
+        /// Reports true although reading the indexer and Contains(item) run without the lock.
         /// </summary>
         public bool IsSynchronized {get { return true; }}
         public IDeviceConnection[] ToArray()
@@ -170,13 +169,13 @@ namespace ZALRELIN.Device.Management
         public IDeviceConnection this[int index]
         {
             get { return m_list[index]; }
-            set { m_list[index] = value; }
+            set { lock (SyncRoot) m_list[index] = value; }
         }
         #endregion
         #region ICollection<IDeviceConnection> Members
         void ICollection<IDeviceConnection>.Add(IDeviceConnection item)
         {
-            m_list.Add(item);
+            Add(item);
         }
         public void Clear()
         {
@@ -189,7 +188,8 @@ namespace ZALRELIN.Device.Management
         }
         public void CopyTo(IDeviceConnection[] array, int arrayIndex)
         {
-            m_list.CopyTo(array, arrayIndex);
+            lock (SyncRoot)
+                m_list.CopyTo(array, arrayIndex);
         }
         public bool IsReadOnly
         {
@@ -202,7 +202,8 @@ namespace ZALRELIN.Device.Management
         }
         public void RemoveAt(int index)
         {
-            m_list.RemoveAt(index);
+            lock (SyncRoot)
+                m_list.RemoveAt(index);
         }
         #endregion
         #region IEnumerable<IDeviceConnection> Members

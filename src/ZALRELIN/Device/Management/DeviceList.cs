@@ -145,7 +145,7 @@ namespace ZALRELIN.Device.Management
         }
 
         /// <summary>
-        /// Reports true, but Count, the indexer, Clear, Contains, typed CopyTo and both enumerators
+        /// Reports true, but Count, reading the indexer, Contains, typed CopyTo and both enumerators
         /// do not take the lock. Callers that enumerate must lock SyncRoot themselves.
         /// </summary>
         public bool IsSynchronized
@@ -192,7 +192,10 @@ namespace ZALRELIN.Device.Management
             }
             set
             {
-                list[index] = value;
+                lock (SyncRoot)
+                {
+                    list[index] = value;
+                }
             }
         }
 
@@ -207,7 +210,11 @@ namespace ZALRELIN.Device.Management
 
         public void Clear()
         {
-            list.Clear();
+            object monitor = SyncRoot;
+            lock (monitor)
+            {
+                list.Clear();
+            }
         }
 
         public bool Contains(IMobileDevice item)

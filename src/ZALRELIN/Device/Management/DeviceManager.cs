@@ -140,7 +140,7 @@ namespace ZALRELIN.Device.Management
             {
                 case MobilePlatformID.Android:
                 {
-                    if (!string.IsNullOrEmpty(model))
+                    if (!string.IsNullOrEmpty(model) && manufacturer != null)
                     {
                         // Strips a leading manufacturer name from the model. For example, "Acme
                         // X1" with manufacturer "Acme" becomes "X1".

@@ -124,7 +124,7 @@ namespace ZALRELIN.Device.Management
         public IUSBDeviceBaseInfo this[int index]
         {
             get { return m_list[index]; }
-            set { m_list[index] = value; }
+            set { lock (SyncRoot) m_list[index] = value; }
         }
         #endregion
     }
