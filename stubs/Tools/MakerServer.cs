@@ -57,7 +57,9 @@ namespace StandIns
                     form = reader.ReadToEnd();
                 var fields = HttpUtility.ParseQueryString(form);
                 string name = path.Substring(1) + "-" + Interlocked.Increment(ref stored) + ".txt";
-                File.WriteAllLines(Path.Combine(folder, name), fields.AllKeys.Where(k => k != null).Select(k => k + "=" + fields[k]));
+                // Written aside and moved in, so that a reader never sees half a file.
+                File.WriteAllLines(Path.Combine(folder, "." + name), fields.AllKeys.Where(k => k != null).Select(k => k + "=" + fields[k]));
+                File.Move(Path.Combine(folder, "." + name), Path.Combine(folder, name));
                 body = Encoding.UTF8.GetBytes(path == "/report" ? "SUCCESS" : "OK");
             }
             else if (path == "/driverdb/version")
