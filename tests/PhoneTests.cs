@@ -67,7 +67,12 @@ namespace ZALRELIN.DeviceManagement.Tests
             IMobileDevice again = Device(PhoneId);
             int attempts = 0;
             again.BeginConnected += (s, e) => attempts++;
-            var online = Task.Run(() => { Thread.Sleep(300); RewriteTree("adb=offline", "adb=device"); });
+            // Back online once the first try has failed, while the disconnect handler still looks.
+            var online = Task.Run(() =>
+            {
+                WaitUntil(() => attempts == 1 && again.Status == DeviceConnectionStatus.Disconnected);
+                RewriteTree("adb=offline", "adb=device");
+            });
 
             Assert.False(again.Connect());
             WaitUntil(() => again.Status == DeviceConnectionStatus.Connected, 5000);
