@@ -8,7 +8,7 @@ using ZALRELIN.Device;
 
 namespace ZALRELIN.DeviceManagement.Tests
 {
-    /// <summary>Job 2, device-change notices, and job 3, ejecting, closing and update locks.</summary>
+    /// <summary>Device-change notices; ejecting, closing and update locks.</summary>
     public class DeviceNoticeTests : TestEnvironment
     {
         private const string PhoneId = "USB\\VID_18D1&PID_4EE1\\A1";

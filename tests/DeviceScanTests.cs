@@ -6,7 +6,7 @@ using ZALRELIN.Device.IOS;
 
 namespace ZALRELIN.DeviceManagement.Tests
 {
-    /// <summary>Job 1, scanning USB devices, and job 4, the platform rules.</summary>
+    /// <summary>Scanning USB devices and the platform rules.</summary>
     public class DeviceScanTests : TestEnvironment
     {
         private const string PhoneId = "USB\\VID_18D1&PID_4EE1\\A1";

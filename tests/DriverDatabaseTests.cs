@@ -7,7 +7,7 @@ using ZALRELIN.Device;
 
 namespace ZALRELIN.DeviceManagement.Tests
 {
-    /// <summary>Jobs 9 to 12: device lookup, the catalogue, the history and the driver lookup.</summary>
+    /// <summary>Device lookup, the catalogue, the history and the driver lookup.</summary>
     public class DriverDatabaseTests : TestEnvironment
     {
         private DeviceBaseInfo Lookup(string id, string fields = "status=started")

@@ -6,7 +6,7 @@ using ZALRELIN.Device;
 
 namespace ZALRELIN.DeviceManagement.Tests
 {
-    /// <summary>Job 13: DriverInstaller.Install for .inf, .msi and .exe steps.</summary>
+    /// <summary>DriverInstaller.Install for .inf, .msi and .exe steps.</summary>
     public class DriverInstallerTests : TestEnvironment
     {
         private const string PhoneId = "USB\\VID_18D1&PID_4EE1\\A1";

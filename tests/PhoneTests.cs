@@ -9,7 +9,7 @@ using ZALRELIN.Device.Android;
 
 namespace ZALRELIN.DeviceManagement.Tests
 {
-    /// <summary>Job 5, Wi-Fi devices, and job 6, the phones' events.</summary>
+    /// <summary>Wi-Fi devices and the phones' events.</summary>
     public class PhoneTests : TestEnvironment
     {
         private const string PhoneId = "USB\\VID_18D1&PID_4EE1\\A1";

@@ -6,7 +6,7 @@ using ZALRELIN.Device;
 
 namespace ZALRELIN.DeviceManagement.Tests
 {
-    /// <summary>Job 14, reports to the maker's server, and job 15, the driver database update.</summary>
+    /// <summary>Reports to the maker's server and the driver database update.</summary>
     public class ServerTests : TestEnvironment
     {
         private static DeviceInfo Info(string id, bool isUnknown)
