@@ -2,19 +2,6 @@ using System;
 using System.IO;
 using ZALRELIN.Common;
 
-namespace A
-{
-    /// <summary>
-    /// Has no members and keeps nothing from its argument.
-    /// </summary>
-    class AssemblyInfoAttribute : Attribute
-    {
-        public AssemblyInfoAttribute(string str)
-        {
-
-        }
-    }
-}
 namespace ZALRELIN.DeviceManagement
 {
     /// <summary>
