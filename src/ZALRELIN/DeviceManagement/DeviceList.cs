@@ -39,8 +39,8 @@ namespace ZALRELIN.DeviceManagement
             int pid = 0;
             // Parse failures leave vid or pid at 0; the results are not checked, so a malformed id
             // passes pid 0 to ChangeId.
-            bool vidParseRes = Int32.TryParse(DeviceHelper.GetVid(deviceId), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out vid);
-            bool pidParseRes = Int32.TryParse(DeviceHelper.GetPid(deviceId), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out pid);
+            Int32.TryParse(DeviceHelper.GetVid(deviceId), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out vid);
+            Int32.TryParse(DeviceHelper.GetPid(deviceId), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out pid);
 
             foreach (IMobileDevice device in this)
             {

@@ -98,7 +98,7 @@ namespace ZALRELIN.DeviceManagement
                                         }
 
                                         string deviceDesc = DeviceHelper.GetDeviceBusReportDesc(pDeviceInfo);
-                                        var dev = AddUSBDevice(instanceID, deviceDesc);
+                                        AddUSBDevice(instanceID, deviceDesc);
                                     }
 
                                 // This Add runs for every enumerated ID, valid or not, so the list
@@ -392,10 +392,9 @@ namespace ZALRELIN.DeviceManagement
         }
         public static void AddUSBDeviceInfo(object userState)
         {
-            IMobileDevice device = null;
             DeviceBaseInfo info = (DeviceBaseInfo)userState;
             if (info != null)
-                device = AddUSBDevice(info);
+                AddUSBDevice(info);
         }
 
         public static void RemoveUSBDevice(object userState)
@@ -522,7 +521,7 @@ namespace ZALRELIN.DeviceManagement
                         {
                             // The insert event fires before RemoveSame, so handlers can briefly
                             // see both the new entry and any stale duplicate.
-                            int index = deviceList.Add(device);
+                            deviceList.Add(device);
 
                             OnDeviceInserted(device);
 
@@ -637,8 +636,7 @@ namespace ZALRELIN.DeviceManagement
 
         private static IMobileDevice CreateiOSDevice(DeviceBaseInfo info)
         {
-            IMobileDevice device = null;
-            device = new IOSDevice(info);
+            IMobileDevice device = new IOSDevice(info);
             device.DeviceInfo.Loaded += new SyncCompletedHandler(DeviceInfo_Loaded);
             device.DeviceInfo.Changed += new EventHandler(DeviceInfoChanged);
 
@@ -712,10 +710,10 @@ namespace ZALRELIN.DeviceManagement
             IMobileDevice device = null;
             lock (deviceList.SyncRoot)
             {
-                IMobileDevice[] fs = deviceList.FindByIMEI(IMEI);
-                if (fs != null)
+                IMobileDevice[] sameDevices = deviceList.FindByIMEI(IMEI);
+                if (sameDevices != null)
                 {
-                    foreach (IMobileDevice d in fs)
+                    foreach (IMobileDevice d in sameDevices)
                     {
                         if (d.ConnectionMode == DeviceConnectionMode.WiFi)
                         {
@@ -726,7 +724,7 @@ namespace ZALRELIN.DeviceManagement
                         }
                         else
                         {
-                            var ret_val = d.DisConnect();
+                            d.DisConnect();
                         }
                     }
                 }
@@ -738,7 +736,7 @@ namespace ZALRELIN.DeviceManagement
                         device = CreateWiFiDeviceWorker(ipAddress, manufacturer, model, IMEI, platform);
                         if (device != null)
                         {
-                            int index = deviceList.Add(device);
+                            deviceList.Add(device);
 
                             OnDeviceInserted(device);
                         }
@@ -851,7 +849,7 @@ namespace ZALRELIN.DeviceManagement
 
             StartTimer(onarrivalTimercallback, userstate, 300);
         }
-        private static void OnDeviceArrival1(string deviceid, string devicePath, int vid, int pid, string sn, bool arrival)
+        private static void OnDeviceArrivalDelayed(string deviceid, string devicePath, int vid, int pid, string sn, bool arrival)
         {
             USBArrivalDeviceInfo userstate = new USBArrivalDeviceInfo() { deviceid = deviceid, devicePath=devicePath,vid=vid,pid=pid,sn=sn, arrival = arrival };
 
@@ -901,14 +899,14 @@ namespace ZALRELIN.DeviceManagement
 
                         string deviceDesc = DeviceHelper.GetDeviceBusReportDesc(deviceid);
 
-                        var dev = AddUSBDevice(deviceid, deviceDesc);
+                        AddUSBDevice(deviceid, deviceDesc);
                     }
                 }
                 else
                 {
                     Trace.WriteLine(string.Format("DeviceManager.OnDeviceRemove({0})", deviceid));
 
-                    var dev = RemoveUSBDevice(deviceid);
+                    RemoveUSBDevice(deviceid);
                 }
             }
 
@@ -1011,7 +1009,6 @@ namespace ZALRELIN.DeviceManagement
             
             IMobileDevice device = sender as IMobileDevice;
             IDeviceInfo info = device.DeviceInfo;
-            DeviceConnectionMode TempMode = device.ConnectionMode;
             IMobileDevice[] sameDevices = Devices.FindByIMEI(info.IMEI, device);
             if (sameDevices != null)
             {
@@ -1143,10 +1140,10 @@ namespace ZALRELIN.DeviceManagement
                 {
                     lock (deviceList.SyncRoot)
                     {
-                        IMobileDevice[] fs = Devices.FindByIMEI(info.IMEI);
-                        if (fs != null)
+                        IMobileDevice[] sameDevices = Devices.FindByIMEI(info.IMEI);
+                        if (sameDevices != null)
                         {
-                            foreach (IMobileDevice d in fs)
+                            foreach (IMobileDevice d in sameDevices)
                             {
                                 if (d.ConnectionMode != DeviceConnectionMode.USB)
                                 {
