@@ -24,7 +24,7 @@ namespace ZALRELIN.DeviceManagement
 
         private const string generalAndroidUSBDriver = "driver_androidusb.zip";
 
-        private static WaitCallback UpdateDriverDB_;
+        private static WaitCallback updateDriverDBWorker;
 
         static private object driverDbSyncObject = new object();
 
@@ -67,12 +67,12 @@ namespace ZALRELIN.DeviceManagement
 
                     bool installAndroidUSBDriver = true;
 
-                    switch(vid)
+                    switch((DeviceHelper.AndroidVenderIds)vid)
                     {
-                    case 0x18D1: // Google
+                    case DeviceHelper.AndroidVenderIds.Google:
                         installAndroidUSBDriver = false;
                         break;
-                    case 0x04E8: // Samsung
+                    case DeviceHelper.AndroidVenderIds.Samsung:
                         if (bUsbComposite) // Samsung MTP
                             step = new DriverSetupStep(0, 0, "ssudbus.inf",
                                 string.Empty, false, true, installPCUSBDriver, true);
@@ -82,17 +82,17 @@ namespace ZALRELIN.DeviceManagement
                         dss.Add(step);
                         installAndroidUSBDriver = false;
                         break;
-                    case 0x1004: // LG
+                    case DeviceHelper.AndroidVenderIds.LG:
                         step = new DriverSetupStep(0, 0, "lgandbus.inf",
                             string.Empty, false, true, installPCUSBDriver, true);
                         dss.Add(step);
                         break;
-                    case 0x0409: // NEC
+                    case DeviceHelper.AndroidVenderIds.NEC:
                         step = new DriverSetupStep(0, 0, "N06CBus.inf",
                             string.Empty, false, true, installPCUSBDriver, true);
                         dss.Add(step);
                         break;
-                    case 0x22B8: // Motorola
+                    case DeviceHelper.AndroidVenderIds.Motorola:
                         if (!bUsbComposite) // Motorola Normal
                         {
                             step = new DriverSetupStep(0, 0, "motccgp.inf",
@@ -100,17 +100,17 @@ namespace ZALRELIN.DeviceManagement
                             dss.Add(step);
                         }
                         break;
-                    case 0x04DD: // Sharp
+                    case DeviceHelper.AndroidVenderIds.Sharp:
                         step = new DriverSetupStep(0, 0, "shu0bus.inf",
                             string.Empty, false, true, installPCUSBDriver, true);
                         dss.Add(step);
                         break;
-					case 0x19D2: // ZTE
+					case DeviceHelper.AndroidVenderIds.ZTE:
 						step = new DriverSetupStep(0, 0, "massfilter_hs.inf", 
 							string.Empty, false, false, installPCUSBDriver, true);
 						dss.Add(step);
 						break;
-                    case 0x0B05: // ASUS
+                    case DeviceHelper.AndroidVenderIds.ASUS:
                         if (pid == 0x4D0F)
                         {
                             step = new DriverSetupStep(0, 0, "generaladb.inf",
@@ -121,10 +121,10 @@ namespace ZALRELIN.DeviceManagement
                                string.Empty, false, true, installPCUSBDriver, false);
                             dss.Add(step2);
                             return new USBDriverInfo(0, vid, pid, driverFile,
-                                DriverLocation.Local, (int)OSUtils.OSVersion, (int)OSUtils.OSBits, dss.ToArray());
+                                DriverLocation.Local, OSUtils.OSVersion, (int)OSUtils.OSBits, dss.ToArray());
                         }
                         break;
-                    case 0x10A9: //Pantech
+                    case DeviceHelper.AndroidVenderIds.Pantech:
                         step = new DriverSetupStep(0, 0, "PSKTBus.inf",
                             string.Empty, false, true, installPCUSBDriver, true);
                         dss.Add(step);
@@ -143,7 +143,7 @@ namespace ZALRELIN.DeviceManagement
                     }
 
                     return new USBDriverInfo(0, vid, pid, driverFile, 
-                        DriverLocation.Local, (int)OSUtils.OSVersion, (int)OSUtils.OSBits, dss.ToArray());
+                        DriverLocation.Local, OSUtils.OSVersion, (int)OSUtils.OSBits, dss.ToArray());
                 }
             }
             
@@ -155,7 +155,7 @@ namespace ZALRELIN.DeviceManagement
         { 
             prepareStatus = prepareStatus | DeviceConnectPrepareStatus.DriverSetup;
 
-            int osVer = (int)OSUtils.OSVersion;
+            int osVer = OSUtils.OSVersion;
             int osBit = (int)OSUtils.OSBits;
             CheckUpdateDriverDB();
             lock (driverDbSyncObject)
@@ -216,7 +216,7 @@ namespace ZALRELIN.DeviceManagement
                         int prepare = (~(int)prepareStatus) & (int)DeviceConnectPrepareStatus.All;
                         if ((prepare & driverType) == prepare)
                         {
-                            var bitCount = BitCount3(prepare & driverType);
+                            var bitCount = BitCount(prepare & driverType);
                             if (bitCount < pickBit)
                             {
                                 pickBit = bitCount;
@@ -235,7 +235,7 @@ namespace ZALRELIN.DeviceManagement
             return null;
         }
 
-        private static int BitCount3(int i) 
+        private static int BitCount(int i) 
         {
             i = (i & 0x55555555) + ((i >> 1) & 0x55555555);
             i = (i & 0x33333333) + ((i >> 2) & 0x33333333);
@@ -270,9 +270,8 @@ namespace ZALRELIN.DeviceManagement
             }
             int osversion = (int)dataRow["pcosversion"]; 
             int osbits = (int)dataRow["pcosbit"];
-            USBDriverInfo info = new USBDriverInfo(driverid, vid, dbpid, driverUrl, dl,
+            return new USBDriverInfo(driverid, vid, dbpid, driverUrl, dl,
                 osversion, osbits, steps.ToArray());
-            return info;
         }
 
         public static string GetVenderDriverUrl(int vid)
@@ -297,8 +296,7 @@ namespace ZALRELIN.DeviceManagement
 
         public static DeviceBaseInfo GetDeviceInfo(string deviceId)
         {
-            var devinfo = new DeviceNodeInfo(deviceId);
-            return GetDeviceInfo(devinfo);
+            return GetDeviceInfo(new DeviceNodeInfo(deviceId));
         }
         public static DeviceBaseInfo GetDeviceInfo(IDeviceNodeInfo devinfo)
         {
@@ -425,7 +423,7 @@ namespace ZALRELIN.DeviceManagement
                                         
 
                                         DeviceBaseInfo baseInfo = null;
-                                        if (devinfo.VID == 0x0fca)
+                                        if (devinfo.VID == (int)DeviceHelper.BlackBerryVender.Ven_0FCA)
                                         {
                                             if (devinfo.BusDescription == "Research In Motion, Ltd.")
                                             {
@@ -543,10 +541,10 @@ namespace ZALRELIN.DeviceManagement
                     }
                     else if(!ZalrelinConfig.AppConfig.Drivers.HistoryTableAltered)
                     {
-                        bool ret = AlterTableAddColumn(helper, tableName, "smallicon");
-                        bool ret2 = AlterTableAddColumn(helper, tableName, "brand");
-                        ret2 = AlterTableAddColumn(helper, tableName, "alias");
-                        bool ret3 = AlterTableAddColumn(helper, tableName, "name");
+                        AlterTableAddColumn(helper, tableName, "smallicon");
+                        AlterTableAddColumn(helper, tableName, "brand");
+                        AlterTableAddColumn(helper, tableName, "alias");
+                        AlterTableAddColumn(helper, tableName, "name");
                         ZalrelinConfig.AppConfig.Drivers.HistoryTableAltered = true;
                     }
                 }
@@ -561,19 +559,19 @@ namespace ZALRELIN.DeviceManagement
         {
             if (!table.Columns.Contains("smallicon"))
             {
-                bool ret = AlterTableAddColumn(helper, tableName, "smallicon");
+                AlterTableAddColumn(helper, tableName, "smallicon");
             }
             if (!table.Columns.Contains("brand"))
             {
-                bool ret = AlterTableAddColumn(helper, tableName, "brand");
+                AlterTableAddColumn(helper, tableName, "brand");
             }
             if (!table.Columns.Contains("alias"))
             {
-                bool ret = AlterTableAddColumn(helper, tableName, "alias");
+                AlterTableAddColumn(helper, tableName, "alias");
             }
             if (!table.Columns.Contains("name"))
             {
-                bool ret = AlterTableAddColumn(helper, tableName, "name");
+                AlterTableAddColumn(helper, tableName, "name");
             }
         }
 
@@ -689,7 +687,7 @@ namespace ZALRELIN.DeviceManagement
                         SqliteParameter paramupdatesmallicon = new SqliteParameter("@smallicon", smallicon);
                         SqliteParameter paramupdatealias = new SqliteParameter("@alias", alias);
                         SqliteParameter paramupdatename = new SqliteParameter("@name", displayname);
-                        int ret = histReadHelper.ExecuteNonQuery(updateCommandText,
+                        histReadHelper.ExecuteNonQuery(updateCommandText,
                             paramm, paramb, paramod, paramupdateosplatform, paramupdatelargeicon, paramupdatesmallicon, 
                             paramupdatealias, paramupdatename, paramid);
                     }
@@ -698,7 +696,7 @@ namespace ZALRELIN.DeviceManagement
             catch (Exception err)
             {
                 System.Diagnostics.Trace.WriteLine("SaveDeviceHistory Error: " + err.Message);
-                bool ret = DeleteDeviceHistory();
+                DeleteDeviceHistory();
             }
         }
 
@@ -759,7 +757,7 @@ namespace ZALRELIN.DeviceManagement
                                 using (System.IO.StreamReader reader = new StreamReader(
                                     response.GetResponseStream(), Encoding.UTF8))
                                 {
-                                    string str = reader.ReadToEnd();
+                                    reader.ReadToEnd();
                                 }
                                 break;
                             }
@@ -780,7 +778,7 @@ namespace ZALRELIN.DeviceManagement
             }
             else
             {
-                bool ret = ThreadPool.QueueUserWorkItem(SendUnknownDeviceInfoWorker, new object[] { deviceInfo, email, comment });
+                ThreadPool.QueueUserWorkItem(SendUnknownDeviceInfoWorker, new object[] { deviceInfo, email, comment });
             }
             return false;
         }
@@ -788,7 +786,7 @@ namespace ZALRELIN.DeviceManagement
         static void SendUnknownDeviceInfoWorker(object state)
         {
             object[] args = (object[])state;
-            bool bres = SendUnknownDeviceInfoWorker((IDeviceInfo)args[0], (string)args[1], (string)args[2]);
+            SendUnknownDeviceInfoWorker((IDeviceInfo)args[0], (string)args[1], (string)args[2]);
         }
 
         static bool SendUnknownDeviceInfoWorker(IDeviceInfo deviceInfo, string email, string comment)
@@ -846,13 +844,12 @@ namespace ZALRELIN.DeviceManagement
             if(!string.IsNullOrEmpty(devinfo.BusDescription))
                 model = devinfo.BusDescription;
 
-			var info = new DeviceBaseInfo(devinfo,
+			return new DeviceBaseInfo(devinfo,
 				string.Empty,
 				venderName,
                 string.Empty,
 				model,
 				MobilePlatformID.Unknow, string.Empty, string.Empty, true);
-			return info;
         }
 
         public static DeviceBaseInfo FindDeviceInfoByModel(string manufacturer, string model)
@@ -899,12 +896,6 @@ namespace ZALRELIN.DeviceManagement
                         for (int i = 0; i < rows; i++)
                         {
                             DataRowView dr = dt.DefaultView[i];
-                            int dbpid = 0;
-                            bool ret = int.TryParse(dr["pid"].ToString(), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out dbpid);
-
-                            int vid = 0;
-                            ret = int.TryParse(dr["vid"].ToString(), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out vid);
-
                             return new DeviceBaseInfo(null, 
                                 dr["alias"].ToString(),
                                 dr["manufacturer"].ToString(), 
@@ -937,7 +928,7 @@ namespace ZALRELIN.DeviceManagement
                         model = devinfo.BusDescription;
                     }
 
-                    var dbinfo = new DeviceBaseInfo(
+                    return new DeviceBaseInfo(
                         devinfo,
                         string.Empty,
                         dataRow["manufacturer"].ToString(),
@@ -946,8 +937,6 @@ namespace ZALRELIN.DeviceManagement
                         dataRow["smallicon"].ToString(),
                         dataRow["largeicon"].ToString(),
                         true);
-
-                    return dbinfo;
                 }
             }
             return CreateUnknownBaseInfo(devinfo);
@@ -960,8 +949,7 @@ namespace ZALRELIN.DeviceManagement
                 using (SqliteHelper helper = DriverDBSqliteHelper)
                 {
                     const string commandText = "select distinct manufacturer from t_deviceinfo where manufacturer <> 'Android' order by manufacturer";
-                    DataTable dt = helper.ExecuteDataTable(commandText);
-                    return dt;
+                    return helper.ExecuteDataTable(commandText);
                 }
             }
         }
@@ -973,8 +961,7 @@ namespace ZALRELIN.DeviceManagement
                 using (SqliteHelper helper = DriverDBSqliteHelper)
                 {
                     const string commandText = "select distinct manufacturer, model from t_deviceinfo where manufacturer <>'Android' and model <> 'Android Device' order by model";
-                    DataTable dt = helper.ExecuteDataTable(commandText);
-                    return dt;
+                    return helper.ExecuteDataTable(commandText);
                 }
             }
         }
@@ -1042,9 +1029,9 @@ namespace ZALRELIN.DeviceManagement
         public static void CheckUpdateDriverDB()
         {
             checkingDriverDBUpdate = true;
-            if(UpdateDriverDB_ == null)
-                UpdateDriverDB_ = new WaitCallback(UpdateDriverDB); 
-            ThreadPool.QueueUserWorkItem(UpdateDriverDB_);
+            if(updateDriverDBWorker == null)
+                updateDriverDBWorker = new WaitCallback(UpdateDriverDB); 
+            ThreadPool.QueueUserWorkItem(updateDriverDBWorker);
         }
 
         public static int GetDriverStartStep(string driverId)
@@ -1081,7 +1068,7 @@ namespace ZALRELIN.DeviceManagement
                     {
                         lock (driverDbSyncObject)
                         {
-                            FileInfo newDriverDb = newDbTmp.CopyTo(driverDbFile, true);
+                            newDbTmp.CopyTo(driverDbFile, true);
                             newDbTmp.Delete();
                             downloadedTempDriverDB = false;
                         }
