@@ -141,7 +141,7 @@ namespace ZALRELIN.DeviceManagement
         /// Copies the INF into the system driver store silently through SetupCopyOEMInf; this
         /// serves the preinstall branch. Below XP it returns false.
         /// </summary>
-        private bool UninstallOemInf(string infpath)
+        private bool PreInstallOemInf(string infpath)
         {
             Int32 requiredBufferSize;
             bool ret = false;
@@ -199,7 +199,7 @@ namespace ZALRELIN.DeviceManagement
                 {
                     if (step.Preinstall)
                     {
-                        ret = UninstallOemInf(szINFName);
+                        ret = PreInstallOemInf(szINFName);
                     }
                     else
                     {

@@ -61,8 +61,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(handler, value);
-                    tmp = Interlocked.CompareExchange(ref this.BeginRebootEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Combine(handler, value);
+                    tmp = Interlocked.CompareExchange(ref this.BeginRebootEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -73,8 +73,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(handler, value);
-                    tmp = Interlocked.CompareExchange(ref this.BeginRebootEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Remove(handler, value);
+                    tmp = Interlocked.CompareExchange(ref this.BeginRebootEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -88,8 +88,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(handler, value);
-                    tmp = Interlocked.CompareExchange(ref EndRebootEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Combine(handler, value);
+                    tmp = Interlocked.CompareExchange(ref EndRebootEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -100,8 +100,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(handler, value);
-                    tmp = Interlocked.CompareExchange(ref EndRebootEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Remove(handler, value);
+                    tmp = Interlocked.CompareExchange(ref EndRebootEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -150,8 +150,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(handler, value);
-                    tmp = Interlocked.CompareExchange(ref BeginConnectedEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Combine(handler, value);
+                    tmp = Interlocked.CompareExchange(ref BeginConnectedEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -162,8 +162,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(handler, value);
-                    tmp = Interlocked.CompareExchange(ref BeginConnectedEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Remove(handler, value);
+                    tmp = Interlocked.CompareExchange(ref BeginConnectedEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -177,8 +177,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(handler, value);
-                    tmp = Interlocked.CompareExchange(ref EndConnectedEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Combine(handler, value);
+                    tmp = Interlocked.CompareExchange(ref EndConnectedEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -189,8 +189,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(handler, value);
-                    tmp = Interlocked.CompareExchange(ref EndConnectedEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Remove(handler, value);
+                    tmp = Interlocked.CompareExchange(ref EndConnectedEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -204,8 +204,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(handler, value);
-                    tmp = Interlocked.CompareExchange(ref ConnectedEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Combine(handler, value);
+                    tmp = Interlocked.CompareExchange(ref ConnectedEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -216,8 +216,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(handler, value);
-                    tmp = Interlocked.CompareExchange(ref ConnectedEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Remove(handler, value);
+                    tmp = Interlocked.CompareExchange(ref ConnectedEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -231,8 +231,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(handler, value);
-                    tmp = Interlocked.CompareExchange(ref DisConnectedEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Combine(handler, value);
+                    tmp = Interlocked.CompareExchange(ref DisConnectedEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -243,8 +243,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(handler, value);
-                    tmp = Interlocked.CompareExchange(ref DisConnectedEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Remove(handler, value);
+                    tmp = Interlocked.CompareExchange(ref DisConnectedEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -259,8 +259,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(handler, value);
-                    tmp = Interlocked.CompareExchange(ref EnteredRestoreModeEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Combine(handler, value);
+                    tmp = Interlocked.CompareExchange(ref EnteredRestoreModeEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -271,8 +271,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(handler, value);
-                    tmp = Interlocked.CompareExchange(ref EnteredRestoreModeEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Remove(handler, value);
+                    tmp = Interlocked.CompareExchange(ref EnteredRestoreModeEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -286,8 +286,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(handler, value);
-                    tmp = Interlocked.CompareExchange(ref LeavedRestoreModeEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Combine(handler, value);
+                    tmp = Interlocked.CompareExchange(ref LeavedRestoreModeEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -298,8 +298,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(handler, value);
-                    tmp = Interlocked.CompareExchange(ref LeavedRestoreModeEvent, value2, handler);
+                    EventHandler updated = (EventHandler)Delegate.Remove(handler, value);
+                    tmp = Interlocked.CompareExchange(ref LeavedRestoreModeEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -314,8 +314,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    ConnectionStepChangedEventHandler value2 = (ConnectionStepChangedEventHandler)Delegate.Combine(handler, value);
-                    tmp = Interlocked.CompareExchange(ref ConnectStepChangedEvent, value2, handler);
+                    ConnectionStepChangedEventHandler updated = (ConnectionStepChangedEventHandler)Delegate.Combine(handler, value);
+                    tmp = Interlocked.CompareExchange(ref ConnectStepChangedEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -326,8 +326,8 @@ namespace ZALRELIN.DeviceManagement
                 do
                 {
                     handler = tmp;
-                    ConnectionStepChangedEventHandler value2 = (ConnectionStepChangedEventHandler)Delegate.Remove(handler, value);
-                    tmp = Interlocked.CompareExchange(ref ConnectStepChangedEvent, value2, handler);
+                    ConnectionStepChangedEventHandler updated = (ConnectionStepChangedEventHandler)Delegate.Remove(handler, value);
+                    tmp = Interlocked.CompareExchange(ref ConnectStepChangedEvent, updated, handler);
                 }
                 while (tmp != handler);
             }
@@ -506,7 +506,7 @@ namespace ZALRELIN.DeviceManagement
         public DeviceCapacitabilities Capacitabilities
         {
             // No capability flags are set.
-            get { return 0; }
+            get { return DeviceCapacitabilities.None; }
         }
 
         /// <summary>
