@@ -34,12 +34,9 @@ namespace ZALRELIN.DeviceManagement
         public IMobileDevice Find(string deviceId)
         {
             // 根据vid、pid、serial number查找
-            string sn = DeviceHelper.GetSerialNumber(deviceId);
-            int vid = 0;
             int pid = 0;
-            // Parse failures leave vid or pid at 0; the results are not checked, so a malformed id
-            // passes pid 0 to ChangeId.
-            Int32.TryParse(DeviceHelper.GetVid(deviceId), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out vid);
+            // A parse failure leaves pid at 0; the result is not checked, so a malformed id passes
+            // pid 0 to ChangeId.
             Int32.TryParse(DeviceHelper.GetPid(deviceId), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out pid);
 
             foreach (IMobileDevice device in this)
