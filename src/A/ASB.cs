@@ -49,7 +49,7 @@ namespace A
                 handler,
                 state);
 
-            bool started = synchronizeProcess.PL();
+            synchronizeProcess.PL();
             return synchronizeProcess;
         }
 
@@ -600,7 +600,7 @@ namespace A
 
             if (this.stopTelematics)
             {
-                bool r = this.NB(YBB.DL(string.Empty));
+                this.NB(YBB.DL(string.Empty));
             }
 
             JKN.I(StringTable.Get(1199), MKN.Info);

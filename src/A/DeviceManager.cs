@@ -315,7 +315,7 @@ namespace A
 
         private static void OnDeviceListChanged(object sender, EventArgs arg)
         {
-            MMK mMK = ScanDevices(null, XHE.I);
+            ScanDevices(null, XHE.I);
         }
 
         /// <summary>
@@ -900,7 +900,7 @@ namespace A
 
         private static void OnDeviceRefreshRequested(object sender, EventArgs arg)
         {
-            MMK mMK = RefreshDevices(null, XHE.I);
+            RefreshDevices(null, XHE.I);
         }
 
         private static void AddUnsupportedDevice(EGE eInfo)

@@ -25,7 +25,7 @@ namespace A {
 		}
 		public static AGK Sync(Boolean force, ZALRELIN.Device.SyncCompletedHandler completed, Object state) {
 			ITK task = BeginSync(force, completed, state);
-			Boolean started = task.IB();
+			task.IB();
 			return task;
 		}
 		public static ITK BeginSync(Boolean force, ZALRELIN.Device.SyncCompletedHandler completed, Object state) {
@@ -208,7 +208,7 @@ namespace A {
 			RaiseDeviceAdded(device);
 		}
 		private static void RemoveDevice(CBI device) {
-			Boolean removed = devices.Remove(device);
+			devices.Remove(device);
 			RaiseDeviceRemoved(device);
 		}
 		private static void RaiseDeviceAdded(CBI device) {
@@ -449,7 +449,7 @@ namespace A {
 			}
 		}
 		void ICollection<CBI>.Add(CBI device) {
-			Int32 index = BB(device);
+			BB(device);
 		}
 		public void Clear() {
 			Object syncRoot = SyncRoot;

@@ -74,7 +74,7 @@ namespace DeviceManagement.Management {
             string node = string.Empty;
             // An empty node string is passed because a scan is not tied to one device.
             SyncHandlerResult result = SyncHandlerResult.Create(node, new TaskAction(DeviceManager.OnScan), null, callback, state);
-            bool flag = result.RunAsync();
+            result.RunAsync();
             return result;
         }
 
@@ -84,7 +84,7 @@ namespace DeviceManagement.Management {
 
         public static SyncResult ConnectManually(bool sync, SyncCompletedHandler callback, object state) {
             SyncHandlerResult result = DeviceManager.CreateConnectManuallyTask(sync, callback, state);
-            bool flag = result.RunAsync();
+            result.RunAsync();
             return result;
         }
 
@@ -519,7 +519,7 @@ namespace DeviceManagement.Management {
         public static SyncResult Connect(DeviceType type, string address, string options, SyncCompletedHandler callback, object state) {
             string node = string.Empty;
             SyncHandlerResult result = SyncHandlerResult.Create<DeviceType, string, string>(node, new TaskAction<DeviceType, string, string>(DeviceManager.OnConnectDevice), type, address, options, callback, state);
-            bool flag = result.RunAsync();
+            result.RunAsync();
             return result;
         }
 

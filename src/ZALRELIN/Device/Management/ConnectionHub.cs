@@ -437,7 +437,7 @@ namespace ZALRELIN.Device.Management
 			// The hub's own completion handler is combined ahead of the caller's, so the lists are
 			// already up to date when the caller's callback runs.
 			USBScanTask _task = new USBScanTask(_rescan, new SyncCompletedHandler(_HandleScanCompleted) + completed, userState);
-			bool _isAdded = USBScanTask.Scheduler.Add(_task);
+			USBScanTask.Scheduler.Add(_task);
 			return _task;
 		}
 
@@ -575,7 +575,7 @@ namespace ZALRELIN.Device.Management
 			// Any other device-change notice starts a full USB scan.
 			EventHandler _eventHandler = delegate
 			{
-				IAsyncTask _task = ConnectionHub.Scan(null, null);
+				ConnectionHub.Scan(null, null);
 			};
 			return USBDevice.RegisterUSBDevice(_handle, _begin, _eventHandler);
 		}
@@ -781,7 +781,7 @@ namespace ZALRELIN.Device.Management
 				{
 					//不管是否支持弹出U盘都应该先弹出驱动器后续无法识别再加入弹出名单，
 					//存在用户仓里即使判断不是用户仓也有可能存在用户仓功能
-					bool ignorDiskDrive = _deviceNode.EjectUsbStor();
+					_deviceNode.EjectUsbStor();
 					bool _isNew = false;
 
 					//如果已经连接成功
@@ -810,7 +810,7 @@ namespace ZALRELIN.Device.Management
 					_usbCon = _barelys.Find(_deviceNode);
 					if (_usbCon != null)
 					{
-						bool _isOK = _barelys.Remove(_usbCon);
+						_barelys.Remove(_usbCon);
 						IUSBDeviceBaseInfo _deviceInfo = _usbCon.DeviceInfo;
 						if (_deviceInfo.Id != deviceId)//device id 可能会有变化，根据这个更新id
 						{
@@ -1290,7 +1290,7 @@ namespace ZALRELIN.Device.Management
 			{
 				if (!_connection.IsPreventingEvents && !IsClosedAll)
 				{
-					IAsyncTask _task = Scan(null, null);
+					Scan(null, null);
 				}
 			}
 		}
@@ -1316,7 +1316,7 @@ namespace ZALRELIN.Device.Management
 		{
 			if (!_unsupportDevices.Contains(_usbDevInfo.Id))
 			{
-				int _index = _unsupportDevices.Add(_usbDevInfo);
+				_unsupportDevices.Add(_usbDevInfo);
 				_JoinUnsupportDeviceInsertedEvent(_usbDevInfo);
 			}
 		}
@@ -1327,7 +1327,7 @@ namespace ZALRELIN.Device.Management
 			IUSBDeviceBaseInfo _info = _unsupportDevices.Find(id);
 			if (_info != null)
 			{
-				bool _isRemoved = _unsupportDevices.Remove(_info);
+				_unsupportDevices.Remove(_info);
 				_JoinUnsupportDeviceRemovedEvent(_info);
 			}
 		}
