@@ -125,8 +125,7 @@ namespace ZALRELIN.DeviceManagement
         /// </summary>
         private bool ForceInstallDriver(IntPtr hwnd, string infPath, out bool needReboot)
         {
-            Version ver = System.Environment.OSVersion.Version;
-            if (ver.Major >= 6)
+            if (OSUtils.IsVistaOrUp)
             {
                 return NativeMethods.DiInstallDriver(hwnd, infPath, 0, out needReboot);
             }
