@@ -187,7 +187,7 @@ namespace ZALRELIN.DeviceManagement
             if (CorrespondingPnPDeviceIDs.Length > 0)
             {
                 string szINFName = Path.Combine(driverInfo.DriverPath, StepInfo.DriverFileName);
-                bool res = false;
+                bool reboot = false;
 
                 //Os is Vista or high and not admin user or os is x64 darling on x86 
                 if ((OSUtils.IsVistaOrUp && !OSUtils.IsAdminUser) || OSUtils.OSBits == OSBits.Unknown)
@@ -211,10 +211,10 @@ namespace ZALRELIN.DeviceManagement
                             // Each device ID is updated on its own; one success is enough for ret.
                             // Any reported reboot request sets NeedReboot.
                             if (NativeMethods.UpdateDriverForPlugAndPlayDevices(wndOwner, id,
-                                szINFName, NativeMethods.InstallFlags.Default, out res))
+                                szINFName, NativeMethods.InstallFlags.Default, out reboot))
                             {
                                 cnt++;
-                                if (res)
+                                if (reboot)
                                 {
                                     NeedReboot = true;
                                 }

@@ -640,7 +640,7 @@ namespace ZALRELIN.DeviceManagement
             if (String.IsNullOrEmpty(deviceid))
                 return;
             
-            DeviceOSPlatform dbplaform = MobilePlatformToDBPlatform(platForm);
+            DeviceOSPlatform dbplatform = MobilePlatformToDBPlatform(platForm);
             CreateDeviceHistoryDataBase();
             try
             {
@@ -667,13 +667,13 @@ namespace ZALRELIN.DeviceManagement
                         SqliteParameter paramm = new SqliteParameter("@manufacturer", manufacturer);
                         SqliteParameter paramb = new SqliteParameter("@brand", brand);
                         SqliteParameter paramod = new SqliteParameter("@model", model);
-                        SqliteParameter paraminsertosplatform = new SqliteParameter("@osplatform", (int)dbplaform);
+                        SqliteParameter paraminsertosplatform = new SqliteParameter("@osplatform", (int)dbplatform);
                         SqliteParameter paraminsertlargeicon = new SqliteParameter("@largeicon", largeicon);
                         SqliteParameter paraminsertsmallicon = new SqliteParameter("@smallicon", smallicon);
-                        SqliteParameter paraminseralias = new SqliteParameter("@alias", alias);
-                        SqliteParameter paraminsername = new SqliteParameter("@name", displayname);
+                        SqliteParameter paraminsertalias = new SqliteParameter("@alias", alias);
+                        SqliteParameter paraminsertname = new SqliteParameter("@name", displayname);
                         histReadHelper.ExecuteNonQuery(insertCommandText, paramid,
-                            paramm, paramb, paramod, paraminsertosplatform, paraminsertlargeicon, paraminsertsmallicon, paraminseralias, paraminsername);
+                            paramm, paramb, paramod, paraminsertosplatform, paraminsertlargeicon, paraminsertsmallicon, paraminsertalias, paraminsertname);
                     }
                     else
                     {
@@ -682,7 +682,7 @@ namespace ZALRELIN.DeviceManagement
                         SqliteParameter paramm = new SqliteParameter("@manufacturer", manufacturer);
                         SqliteParameter paramb = new SqliteParameter("@brand", brand);
                         SqliteParameter paramod = new SqliteParameter("@model", model);
-                        SqliteParameter paramupdateosplatform = new SqliteParameter("@osplatform", (int)dbplaform);
+                        SqliteParameter paramupdateosplatform = new SqliteParameter("@osplatform", (int)dbplatform);
                         SqliteParameter paramupdatelargeicon = new SqliteParameter("@largeicon", largeicon);
                         SqliteParameter paramupdatesmallicon = new SqliteParameter("@smallicon", smallicon);
                         SqliteParameter paramupdatealias = new SqliteParameter("@alias", alias);
